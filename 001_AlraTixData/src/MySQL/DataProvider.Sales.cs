@@ -27,6 +27,22 @@ namespace AlraTix.Data.MySQL
         }
 
         /// <summary>
+        /// Stock takings are operations rows as sales are, so they select the same columns.
+        /// </summary>
+        string StockTakingDefaultAliases()
+        {
+            return SaleDefaultAliases();
+        }
+
+        /// <summary>
+        /// Lists the company (registration) columns selected under their model aliases.
+        /// </summary>
+        string CompanyDefaultAliases()
+        {
+            return GetAliasesString(DataField.CompanyId, DataField.CompanyName, DataField.CompanyCode, DataField.CompanyAddress);
+        }
+
+        /// <summary>
         /// Returns one row per sale (Acct), not per detail line. A sale is stored as several
         /// operations rows sharing one Acct, and GROUP BY Acct folds them together. The header
         /// columns then come from one of those rows, which MySQL only accepts while

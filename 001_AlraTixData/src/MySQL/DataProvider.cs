@@ -220,6 +220,83 @@ namespace AlraTix.Data.MySQL {
 		#region Database Table Field translation
 
 		private void InitFieldNames() {
+			// A field read through a join or computed by a select has no column of its own.
+			fieldsTable.Add(DataField.AppLogId, "applicationlog", "ID");
+			fieldsTable.Add(DataField.AppLogMessage, "applicationlog", "Message");
+			fieldsTable.Add(DataField.AppLogUserId, "applicationlog", "UserID");
+			fieldsTable.Add(DataField.AppLogTimeStamp, "applicationlog", "UserRealTime");
+
+			fieldsTable.Add(DataField.CashEntryId, "cashbook", "ID");
+			fieldsTable.Add(DataField.CashEntryNumber, null, null);
+			fieldsTable.Add(DataField.CashEntryDate, "cashbook", "Date");
+			fieldsTable.Add(DataField.CashEntryDescription, "cashbook", "Description");
+			fieldsTable.Add(DataField.CashEntryAmount, "cashbook", "Amount");
+
+			fieldsTable.Add(DataField.CompanyId, "registration", "ID");
+			fieldsTable.Add(DataField.CompanyName, "registration", "Name");
+			fieldsTable.Add(DataField.CompanyCode, "registration", "Code");
+			fieldsTable.Add(DataField.CompanyAddress, "registration", "Address");
+
+			fieldsTable.Add(DataField.GoodsCode, "goods", "Code");
+			fieldsTable.Add(DataField.GoodsName, "goods", "Name");
+			fieldsTable.Add(DataField.GoodsBarCode1, "goods", "BarCode1");
+			fieldsTable.Add(DataField.GoodsBarCode2, "goods", "BarCode2");
+			fieldsTable.Add(DataField.GoodsBarCode3, "goods", "BarCode3");
+			fieldsTable.Add(DataField.GoodsCatalog1, "goods", "Catalog1");
+			fieldsTable.Add(DataField.GoodsCatalog2, "goods", "Catalog2");
+			fieldsTable.Add(DataField.GoodsCatalog3, "goods", "Catalog3");
+
+			fieldsTable.Add(DataField.PartnerName, "partners", "Company");
+			fieldsTable.Add(DataField.PartnerName2, "partners", "Company2");
+			fieldsTable.Add(DataField.PointOfSaleName, "objects", "Name");
+			fieldsTable.Add(DataField.PointOfSaleName2, "objects", "Name2");
+			fieldsTable.Add(DataField.OperatorName, "users", "Name");
+
+			fieldsTable.Add(DataField.OperationType, "operations", "OperType");
+			fieldsTable.Add(DataField.OperationNumber, "operations", "Acct");
+			fieldsTable.Add(DataField.OperationPointOfSaleId, "operations", "ObjectID");
+			fieldsTable.Add(DataField.OperationPointOfSale, null, null);
+			fieldsTable.Add(DataField.OperationPointOfSale2, null, null);
+			fieldsTable.Add(DataField.OperationPartnerId, "operations", "PartnerID");
+			fieldsTable.Add(DataField.OperationPartner, null, null);
+			fieldsTable.Add(DataField.OperationPartner2, null, null);
+			fieldsTable.Add(DataField.OperationOperatorId, "operations", "OperatorID");
+			fieldsTable.Add(DataField.OperationOperator, null, null);
+			fieldsTable.Add(DataField.OperationOperator2, null, null);
+			fieldsTable.Add(DataField.OperationUserId, "operations", "UserID");
+			fieldsTable.Add(DataField.OperationUser, null, null);
+			fieldsTable.Add(DataField.OperationUser2, null, null);
+			fieldsTable.Add(DataField.OperationTimeStamp, "operations", "UserRealTime");
+			fieldsTable.Add(DataField.OperationReferenceId, "operations", "ReferenceID");
+			fieldsTable.Add(DataField.OperationDate, "operations", "Date");
+			fieldsTable.Add(DataField.OperationQuantitySum, null, null);
+			fieldsTable.Add(DataField.OperationSum, null, null);
+			fieldsTable.Add(DataField.OperationVATSum, null, null);
+			fieldsTable.Add(DataField.OperationTotal, null, null);
+			fieldsTable.Add(DataField.SaleSum, null, null);
+
+			fieldsTable.Add(DataField.OperationDetailId, "operations", "ID");
+			fieldsTable.Add(DataField.OperationDetailGoodsId, "operations", "GoodID");
+			fieldsTable.Add(DataField.OperationDetailGoods, null, null);
+			fieldsTable.Add(DataField.OperationDetailGoods2, null, null);
+			fieldsTable.Add(DataField.OperationDetailGoodsGroupId, null, null);
+			fieldsTable.Add(DataField.OperationDetailMeasUnit, null, null);
+			fieldsTable.Add(DataField.OperationDetailQuantity, "operations", "Qtty");
+			fieldsTable.Add(DataField.OperationDetailPriceIn, "operations", "PriceIn");
+			fieldsTable.Add(DataField.OperationDetailPriceOut, "operations", "PriceOut");
+			fieldsTable.Add(DataField.OperationDetailPrice, null, null);
+			fieldsTable.Add(DataField.OperationDetailDiscount, "operations", "Discount");
+			fieldsTable.Add(DataField.OperationDetailCurrencyId, "operations", "CurrencyID");
+			fieldsTable.Add(DataField.OperationDetailLot, "operations", "Lot");
+			fieldsTable.Add(DataField.OperationDetailLotId, "operations", "LotID");
+			fieldsTable.Add(DataField.OperationDetailNote, "operations", "Note");
+			fieldsTable.Add(DataField.OperationDetailVatIn, "operations", "VATIn");
+			fieldsTable.Add(DataField.OperationDetailVatOut, "operations", "VATOut");
+			fieldsTable.Add(DataField.OperationDetailVAT, null, null);
+			fieldsTable.Add(DataField.OperationDetailSign, "operations", "Sign");
+			fieldsTable.Add(DataField.OperationDetailSum, null, null);
+			fieldsTable.Add(DataField.OperationDetailVATSum, null, null);
+			fieldsTable.Add(DataField.OperationDetailTotal, null, null);
 		}
 
 		private void InitUpgradeTable() {
