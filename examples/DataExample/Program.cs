@@ -1,9 +1,10 @@
 using System;
 using AlraTix.Data;
+using AlraTix.Data.Model;
 using MySqlProvider = AlraTix.Data.MySQL.DataProvider;
 
 // Creates a new database through the progress dialog, fills its reference rows, writes a sale of
-// two lines and a log entry, and reads them back.
+// two lines and a log entry, reads them back and prints the sales by goods report.
 // Usage: xvfb-run -a mono DataExample.exe SERVER USER PASSWORD [DATABASE]
 class Program
 {
@@ -64,6 +65,11 @@ class Program
             Console.WriteLine("  {0,-8} {1,6:0.###} x {2,6:0.00} = {3,7:0.00}", detail.Goods, detail.Quantity, detail.Price, detail.Total);
         foreach (LogEntry entry in provider.GetLastApplicationLogEntries<LogEntry>(null, 1))
             Console.WriteLine("Log: {0:HH:mm:ss} {1}", entry.TimeStamp, entry.Message);
+
+        Console.WriteLine("Sales by goods:");
+        DataQueryResult report = provider.ReportSalesByGoods(new DataQueryResult { OrderBy = new DbField(DataField.GoodsName) });
+        foreach (System.Data.DataRow row in report.Result)
+            Console.WriteLine("  {0,-8} {1,6:0.###} {2,8:0.00}", row["GoodsName"], row["OperationQuantitySum"], row["OperationSum"]);
 
         // Stops the provider's command thread.
         provider.Disconnect();
