@@ -10,7 +10,7 @@ namespace AlraTix.Hardware.Drivers
     /// <summary>
     /// Fiscal Printer Unit Zeka
     /// </summary>
-    public abstract class ZekaPrinter : FiscalPrinterBase
+    public class ZekaPrinter : FiscalPrinterBase
     {
         #region Constants And Enumerations
 
@@ -242,7 +242,7 @@ namespace AlraTix.Hardware.Drivers
             try
             {
                 // connect port by specifications in parameters
-                if (!Connector.IsConnected) Connector.Connect();
+                if (!Connector.IsConnected) Connector.Connect(parameters);
 
                 // check if the messageTransceiver thread is not created
                 // and create it
@@ -333,8 +333,8 @@ namespace AlraTix.Hardware.Drivers
         {
             var cmdArgs = new List<byte>();
 
-            // total payment amount
-            cmdArgs.AddRange(defaultEnc.GetBytes("000001000"));
+            // total payment amount, as a 9 digit count of hundredths, e.g. 12.5 becomes "000001250"
+            cmdArgs.AddRange(defaultEnc.GetBytes(((int)Math.Round(amountPaid * 100)).ToString("D9")));
 
             // Each payment method sends a one digit code followed by a six character label.
             switch (paymentMethod)
