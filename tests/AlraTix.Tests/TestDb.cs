@@ -12,7 +12,7 @@ static class TestDb
 {
     public static string ConnString
     {
-        get { return Environment.GetEnvironmentVariable("ALRATIX_TEST_DB") ?? "server=localhost;uid=alratix;password=alratix"; }
+        get { return Environment.GetEnvironmentVariable("ALRATIX_TEST_DB") ?? "server=127.0.0.1;uid=alratix;password=alratix"; }
     }
 
     public static AlraTix.Data.MySQL.DataProvider NewDatabase()
