@@ -124,10 +124,16 @@ public class ConnectionTests
     public void ACommandPastTheTimeoutEndsAsConnectionLostAndTheNextOneWorks()
     {
         var provider = TestDb.NewDatabase();
-        provider.CommandTimeout = 1;
-        var error = Assert.Throws<SQLSyntaxException>(() => provider.ExecuteDatatable("SELECT SLEEP(5)"));
-        Assert.IsType<DBConnectionLostException>(error.InnerException);
-        Assert.Equal("3.06", provider.ExecuteDatatable("SELECT Version FROM system").Rows[0][0]);
+        for (int i = 0; i < 4; i++)
+        {
+            provider.CommandTimeout = 1;
+            var started = DateTime.Now;
+            var error = Assert.Throws<SQLSyntaxException>(() => provider.ExecuteDatatable("SELECT SLEEP(4)"));
+            Assert.IsType<DBConnectionLostException>(error.InnerException);
+            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(3));
+            provider.CommandTimeout = 10000;
+            Assert.Equal("3.06", provider.ExecuteDatatable("SELECT Version FROM system").Rows[0][0]);
+        }
     }
 
     [Fact]

@@ -188,9 +188,11 @@ namespace AlraTix.Data.MySQL {
 		/// Loop run by the single background thread that TryCommand starts. Each start signal runs
 		/// the current workerCommand once and then signals completion. Any exception ends the loop
 		/// and the thread. The finally block still sets endCommandEvent, so the waiting caller
-		/// wakes at once instead of waiting out the timeout.
+		/// wakes at once instead of waiting out the timeout. A thread that TryCommand or Disconnect
+		/// has already replaced stores no error and signals nothing (see EndCommand).
 		/// </summary>
 		private void Worker() {
+			Exception error = null;
 			try {
 
 				while (true) {
@@ -198,7 +200,7 @@ namespace AlraTix.Data.MySQL {
 					if (workerCommand != null) {
 						workerCommand();
 					}
-					endCommandEvent.Set();
+					EndCommand(null);
 				}
 			} catch (ThreadAbortException) {
 				// Is ok
@@ -209,10 +211,25 @@ namespace AlraTix.Data.MySQL {
 				// Thread.Abort during a timeout. It is not stored, so it is not rethrown to the
 				// next caller.
 				if (!lowered.Contains("thread") || !lowered.Contains("abort"))
-					lastException = ex;
+					error = ex;
 			} catch (Exception ex) {
-				lastException = ex;
+				error = ex;
 			} finally {
+				EndCommand(error);
+			}
+		}
+
+		/// <summary>
+		/// Stores the worker's error and signals completion, but only while the calling thread is
+		/// still the provider's worker. An aborted worker's late error or completion would otherwise
+		/// reach the next command, which has already cleared lastException and reset endCommandEvent.
+		/// </summary>
+		private void EndCommand(Exception error) {
+			lock (workerSyncRoot) {
+				if (worker != Thread.CurrentThread)
+					return;
+
+				lastException = error;
 				endCommandEvent.Set();
 			}
 		}
