@@ -5,8 +5,9 @@ namespace AlraTix.Data
 {
     /// <summary>
     /// Translates data fields to the provider's tables, columns and select aliases. A field that
-    /// is its table's own column has a table and a column; a field read through a join or computed
-    /// by a select has only its alias. Each table.column belongs to one field.
+    /// is its table's own column, or a column of a table alias that a select joins, has a table and
+    /// a column; any other field read through a join or computed by a select has only its alias.
+    /// Each table.column belongs to one field.
     /// </summary>
     public class FieldTranslationCollection
     {

@@ -45,7 +45,7 @@ public class QueryRulesTests
         Assert.Equal(DataField.OperationPointOfSale, fields.GetFieldByAny("OperationPointOfSale").Field);
         Assert.Equal(DataField.PointOfSaleName, fields.GetFieldByAny("objects.Name").Field);
         Assert.Equal(DataField.PartnerName, fields.GetFieldByAny("Company").Field);
-        Assert.Null(fields.GetFieldByAny("users1.Name"));
+        Assert.Equal(DataField.OperationOperator, fields.GetFieldByAny("users1.Name").Field);
         Assert.Single(fields.GetFieldsByName("operations.ID"));
         Assert.True(fields.GetFieldsByName("Name").Length > 1);
         Assert.Equal("operations.Acct", fields.GetFieldFullName(new DbField(DataField.OperationNumber)));

@@ -116,6 +116,19 @@ public class ReportsTests
         var ordersResult = provider.ReportOrders(orders).Result;
         Assert.Equal(new[] { "OperationPointOfSale2", "OperationPartner" }, ordersResult.Columns.Take(2));
         Assert.Equal(1, ordersResult.Count);
+
+        var byOperator = Filter(DataField.OperationOperator, DataFilterLogic.ExactMatch, "Ann");
+        byOperator.ShowDataFieldColumns = false;
+        orders = Query(byOperator);
+        orders.RemoveHiddenGroupings = true;
+        result = provider.ReportOrders(orders);
+        Assert.DoesNotContain("OperationOperator", result.Result.Columns);
+        Assert.Equal(new object[] { 24.0 }, Column(result, DataField.OperationTotal));
+        var byUser = Filter(DataField.OperationUser, DataFilterLogic.ExactMatch, "Bob");
+        byUser.ShowDataFieldColumns = false;
+        result = provider.ReportSalesByUser(Query(byUser));
+        Assert.DoesNotContain("OperationUser", result.Result.Columns);
+        Assert.Equal(new object[] { 2 }, Column(result, DataField.OperationNumber));
     }
 
     [Fact]

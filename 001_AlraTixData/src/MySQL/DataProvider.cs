@@ -237,7 +237,8 @@ namespace AlraTix.Data.MySQL {
 		#region Database Table Field translation
 
 		private void InitFieldNames() {
-			// A field read through a join or computed by a select has no column of its own.
+			// A field read through a join or computed by a select has no column of its own, but one
+			// that the reports read from a table alias (users1, users2) has that alias's column.
 			fieldsTable.Add(DataField.AppLogId, "applicationlog", "ID");
 			fieldsTable.Add(DataField.AppLogMessage, "applicationlog", "Message");
 			fieldsTable.Add(DataField.AppLogUserId, "applicationlog", "UserID");
@@ -278,11 +279,11 @@ namespace AlraTix.Data.MySQL {
 			fieldsTable.Add(DataField.OperationPartner, null, null);
 			fieldsTable.Add(DataField.OperationPartner2, null, null);
 			fieldsTable.Add(DataField.OperationOperatorId, "operations", "OperatorID");
-			fieldsTable.Add(DataField.OperationOperator, null, null);
-			fieldsTable.Add(DataField.OperationOperator2, null, null);
+			fieldsTable.Add(DataField.OperationOperator, "users1", "Name");
+			fieldsTable.Add(DataField.OperationOperator2, "users1", "Name2");
 			fieldsTable.Add(DataField.OperationUserId, "operations", "UserID");
-			fieldsTable.Add(DataField.OperationUser, null, null);
-			fieldsTable.Add(DataField.OperationUser2, null, null);
+			fieldsTable.Add(DataField.OperationUser, "users2", "Name");
+			fieldsTable.Add(DataField.OperationUser2, "users2", "Name2");
 			fieldsTable.Add(DataField.OperationTimeStamp, "operations", "UserRealTime");
 			fieldsTable.Add(DataField.OperationReferenceId, "operations", "ReferenceID");
 			fieldsTable.Add(DataField.OperationDate, "operations", "Date");
