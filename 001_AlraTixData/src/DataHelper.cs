@@ -54,9 +54,8 @@ namespace AlraTix.Data
                 else
                 {
                     StringBuilder output = new StringBuilder();
-                    // A non-zero exit code means Linux. If uname cannot start, the error is
-                    // swallowed, the result stays 0 and output stays empty, so the check below
-                    // also gives Linux.
+                    // A non-zero exit code means Linux. If uname cannot start, the result is -1,
+                    // so that also gives Linux.
                     if (RunApplication("uname", "-s", null, output, true, false) != 0)
                     {
                         platform = PlatformTypes.Linux;
@@ -408,7 +407,8 @@ namespace AlraTix.Data
             // The finally block in ProcessStarter always sets this event, so the wait returns even
             // when Start throws.
             appStartEvent.WaitOne();
-            // Non-blocking calls return 0 here without waiting for the process or its exit code.
+            // Non-blocking calls return 0 here without waiting for the process or its exit code,
+            // or -1 when it could not start.
             if (blocking) appFinishEvent.WaitOne();
             return appFinishResult;
         }
@@ -421,11 +421,12 @@ namespace AlraTix.Data
             string workingDir = (string)parms[2];
             bool blocking = (bool)parms[3];
             bool isDotNet = (bool)parms[4];
+            Process proc = null;
 
             try
             {
                 // create the process instance
-                Process proc = new Process();
+                proc = new Process();
                 // On Windows isDotNet is ignored and the file is started directly.
                 if (IsWindows)
                     proc.StartInfo = new ProcessStartInfo(fileName, args);
@@ -469,13 +470,14 @@ namespace AlraTix.Data
                     proc.Close();
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { appFinishResult = -1; }
             finally
             {
-                // An exception from Start is caught and the result is left at 0, so a process that
-                // failed to start returns the same value as a clean exit.
+                // An exception from Start is caught and the result is -1, so a process that failed
+                // to start does not pass for a clean exit. The process object is released either way.
                 appStartEvent.Set();
                 appFinishEvent.Set();
+                if (proc != null) proc.Close();
             }
         }
 
@@ -487,14 +489,15 @@ namespace AlraTix.Data
             // A null builder means the caller did not want the text, so lines are read and
             // discarded.
             if (appFinishOutput == null) return;
-            appFinishOutput.AppendFormat("{0}{1}", e.Data, Environment.NewLine);
+            // Output and error lines arrive on two threads, so the builder is locked.
+            lock (appFinishOutput) appFinishOutput.AppendFormat("{0}{1}", e.Data, Environment.NewLine);
         }
 
         private static void outputDataReceived_static(object sender, DataReceivedEventArgs e)
         {
             if (string.IsNullOrEmpty(e.Data)) return;
             if (appFinishOutput == null) return;
-            appFinishOutput.AppendFormat("{0}{1}", e.Data, Environment.NewLine);
+            lock (appFinishOutput) appFinishOutput.AppendFormat("{0}{1}", e.Data, Environment.NewLine);
         }
     }
 }

@@ -14,6 +14,8 @@ public class ConnectionTests
     {
         var provider = new MySqlProvider { Server = "db1", User = "u", Password = "p", Database = "shop", ConnectTimeout = 7 };
         Assert.Equal("server=db1;uid=u;password=p;database='shop';connection timeout=7;character set=utf8;", provider.ConnString);
+        provider.ConnString = provider.ConnString;
+        Assert.Equal("shop", provider.Database);
 
         provider.ConnString = "Server=db2; User Id=v; Password=q; Database=store; Connection Timeout=x; junk";
         Assert.Equal(new object[] { "db2", "v", "q", "store", 0 },
@@ -118,6 +120,13 @@ public class ConnectionTests
         Assert.StartsWith("INSERT INTO objects", executed[0].Command);
         Assert.True(executed[0].StartAt >= before.AddSeconds(-1));
         Assert.Equal("?b", executed[0].Parameters[1].ParameterName);
+
+        // A failed statement closes its connection, so the next one reuses it from the pool.
+        string connections = "SELECT count(*) FROM information_schema.PROCESSLIST WHERE DB = DATABASE()";
+        object open = provider.ExecuteScalar(connections);
+        for (int i = 0; i < 3; i++)
+            Assert.Throws<DBConnectionLostException>(() => provider.ExecuteNonQuery("INSERT INTO nosuchtable SET Name = 'x'"));
+        Assert.Equal(open, provider.ExecuteScalar(connections));
     }
 
     [Fact]
@@ -144,6 +153,7 @@ public class ConnectionTests
         Assert.Equal(0, DataHelper.RunApplication("uname", "-s", null, output, true, false));
         Assert.Equal("Linux" + Environment.NewLine, output.ToString());
         Assert.Equal(1, DataHelper.RunApplication("sh", "-c \"exit 1\"", null, null, true, false));
+        Assert.Equal(-1, DataHelper.RunApplication("no-such-program", "", null, null, true, false));
 
         string common = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), DataHelper.CompanyName, DataHelper.ProductName);
         Assert.Equal(common, DataHelper.CommonAppDataFolder);

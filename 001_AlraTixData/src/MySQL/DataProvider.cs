@@ -400,7 +400,8 @@ namespace AlraTix.Data.MySQL {
 					break;
 
 				case "database":
-					database = val;
+					// RecalculateConnectionString quotes the name, so the quotes are taken off.
+					database = val.Trim('\'');
 					break;
 
 				case "connection timeout":
@@ -657,7 +658,7 @@ namespace AlraTix.Data.MySQL {
 		}
 
 		public override IDataReader ExecuteReader(string commandText, params DbParam[] parameters) {
-			DataReaderWrapper reader;
+			DataReaderWrapper reader = null;
 			MySqlConnection conn;
 			MySqlCommand cmd = GetCommand(out conn, commandText, parameters);
 
@@ -665,14 +666,16 @@ namespace AlraTix.Data.MySQL {
 			try {
 				try {
 					// The reader wrapper takes ownership of the connection and the transaction
-					// context. DataReader_Disposed closes or releases them, so this method must
-					// not close conn.
+					// context. DataReader_Disposed closes or releases them, so this method
+					// closes conn only when no reader was made.
 					reader = new DataReaderWrapper(conn, ThreadTransactionContext, cmd.ExecuteReader(), commandTimeout);
 					reader.Disposed += DataReader_Disposed;
 				} catch (MySqlException ex) {
 					throw new DBConnectionLostException(ex);
 				}
 			} finally {
+				if (reader == null && conn != null)
+					conn.Close();
 				OnCommandExecuted(commandText, startTime, parameters);
 			}
 
