@@ -430,7 +430,7 @@ namespace AlraTix.Hardware.Drivers
 
             // enqueue message
             messageSentEvent.Reset();
-            sendQueue.Enqueue(new ZekaMessage(command, commandArgs));
+            lock (sendQueue) sendQueue.Enqueue(new ZekaMessage(command, commandArgs));
             communucationEvent.Set();
 
             // A timeout counts as a disconnect only if the transceiver thread stored no error of
@@ -588,7 +588,8 @@ namespace AlraTix.Hardware.Drivers
                         while (sendQueue.Count > 0)
                         {
                             // dequeue message to be sent
-                            ZekaMessage message = sendQueue.Dequeue();
+                            ZekaMessage message;
+                            lock (sendQueue) message = sendQueue.Dequeue();
                             // Tells the catch below whether a caller is waiting, so a send failure
                             // still releases that caller.
                             sendingMessage = true;
@@ -713,12 +714,15 @@ namespace AlraTix.Hardware.Drivers
             }
             else if (data[0] == this.markerStart)
             {
-                // printer responding with command and arguments
+                // printer responding with command and arguments; a message that a read timeout
+                // cut short before its command is ignored, as one not acknowledged
+                if (data.Length < 8)
+                    throw new CommandNotAcknoledgedException("Incomplete message received from printer");
                 receivedCommand = (CommandCodes)defaultEnc.GetChars(data, 7, 1)[0];
                 if (receivedCommand == CommandCodes.ReceiptPrinted)
                 {
-                    // get receipt number
-                    for (int i = 8; i < 13; i++)
+                    // get receipt number, as much of it as arrived
+                    for (int i = 8; i < 13 && i < data.Length; i++)
                         args.Add(data[i]);
                 }
             }

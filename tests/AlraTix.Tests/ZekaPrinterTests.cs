@@ -23,6 +23,34 @@ public class ZekaPrinterTests
         public override byte ReceiveByte() { throw new TimeoutException(); }
     }
 
+    /// <summary>
+    /// The stand-in printer, but it can send the start of a message that a read timeout cuts short
+    /// </summary>
+    class CutShortStandIn : ZekaPrinterStandIn
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<int> cutShort = new System.Collections.Concurrent.ConcurrentQueue<int>();
+        public CutShortStandIn(StringWriter paper) : base("ZK0042", paper) { }
+        public bool Sending { get { return !cutShort.IsEmpty; } }
+        public override int BytesToRead { get { return cutShort.IsEmpty ? base.BytesToRead : cutShort.Count; } }
+
+        public void SendCutShortMessage()
+        {
+            foreach (int b in new[] { 0xAA, 'Z', 'K', -1 })
+                cutShort.Enqueue(b);
+            OnDataReceived();
+        }
+
+        public override byte ReceiveByte()
+        {
+            int b;
+            if (!cutShort.TryDequeue(out b))
+                return base.ReceiveByte();
+            if (b < 0)
+                throw new TimeoutException();
+            return (byte)b;
+        }
+    }
+
     static ZekaPrinter Connect(StringWriter paper)
     {
         var printer = new ZekaPrinter(new ZekaPrinterStandIn("ZK0042", paper));
@@ -85,6 +113,30 @@ public class ZekaPrinterTests
         Assert.Contains("PAID СМЕТКА (1)                                       12.50", paper.ToString());
         Assert.Contains("PAID КАРТА  (2)                                       12.50", paper.ToString());
         Assert.Contains("RECEIPT 00002", paper.ToString());
+    }
+
+    [Fact]
+    public void AMessageCutShortByATimeoutIsIgnoredAndPrintingGoesOn()
+    {
+        var paper = new StringWriter();
+        var standIn = new CutShortStandIn(paper);
+        var printer = new ZekaPrinter(standIn);
+        try
+        {
+            printer.Connect(new ConnectParametersCollection());
+            standIn.SendCutShortMessage();
+            while (standIn.Sending)
+                Thread.Sleep(10);
+            Thread.Sleep(200);
+            var transceiver = (Thread)typeof(ZekaPrinter).GetField("messageTransceiver", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(printer);
+            Assert.True(transceiver.IsAlive);
+            printer.PaperCut();
+            Assert.Equal("-------- cut --------" + Environment.NewLine, paper.ToString());
+        }
+        finally
+        {
+            printer.Disconnect();
+        }
     }
 
     [Fact]
