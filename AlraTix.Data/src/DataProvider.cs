@@ -215,7 +215,7 @@ namespace AlraTix.Data
         public abstract LazyListModel<T> GetLastApplicationLogEntries<T>(int? userId, int? maxEntries) where T : new();
         public abstract void AddApplicationLogEntry(string message, int userId, DateTime timeStamp);
         public abstract DataQueryResult ReportAppLogEntries(DataQueryResult querySet);
-        public abstract bool AddUpdateCashBookEntry(object chashBookEntryObject);
+        public abstract bool AddUpdateCashBookEntry(object cashBookEntryObject);
         public abstract LazyListModel<T> GetAllCompanyRecords<T>() where T : new();
 
         #endregion

@@ -193,7 +193,7 @@ namespace AlraTix.Hardware.Drivers
         /// Event that is signaled when there is new messag
         /// to dispatch or new data is received from the printer
         /// </summary>
-        private readonly System.Threading.AutoResetEvent communucationEvent = new System.Threading.AutoResetEvent(false);
+        private readonly System.Threading.AutoResetEvent communicationEvent = new System.Threading.AutoResetEvent(false);
         /// <summary>
         /// Event that is signaled when message has been
         /// sent to the printer
@@ -431,7 +431,7 @@ namespace AlraTix.Hardware.Drivers
             // enqueue message
             messageSentEvent.Reset();
             lock (sendQueue) sendQueue.Enqueue(new ZekaMessage(command, commandArgs));
-            communucationEvent.Set();
+            communicationEvent.Set();
 
             // A timeout counts as a disconnect only if the transceiver thread stored no error of
             // its own.
@@ -563,7 +563,7 @@ namespace AlraTix.Hardware.Drivers
         /// <param name="e"></param>
         private void port_DataReceived(object sender, EventArgs e)
         {
-            communucationEvent.Set();
+            communicationEvent.Set();
         }
 
         /// <summary>
@@ -582,7 +582,7 @@ namespace AlraTix.Hardware.Drivers
                     {
                         // idle wait till we are not notified for
                         // a new message in the send queue
-                        communucationEvent.WaitOne(MSG_RECEIVER_POLL_WAIT, false);
+                        communicationEvent.WaitOne(MSG_RECEIVER_POLL_WAIT, false);
                         // The whole queue is sent before incoming data is read, and each caller is
                         // released only after its own message is acknowledged.
                         while (sendQueue.Count > 0)

@@ -80,10 +80,10 @@ namespace AlraTix.Data.MySQL {
 			return GetAliasesString(new DataField[] { DataField.AppLogId, DataField.AppLogMessage, DataField.AppLogUserId, DataField.AppLogTimeStamp });
 		}
 
-		public override bool AddUpdateCashBookEntry(object chashBookEntryObject) {
+		public override bool AddUpdateCashBookEntry(object cashBookEntryObject) {
 			SqlHelper sqlHelper = new SqlHelper(fieldsTable);
 			bool isInsert = false;
-			sqlHelper.AddObject(chashBookEntryObject);
+			sqlHelper.AddObject(cashBookEntryObject);
 
 			// The count decides between UPDATE and INSERT. It relies on SqlHelper having added a
 			// ?ID parameter from the object. More than one match is treated as corrupt data and
@@ -764,8 +764,8 @@ namespace AlraTix.Data.MySQL {
 			cmd.CommandType = CommandType.Text;
 
 			if (parameters != null) {
-				foreach (DbParam temp in parameters) {
-					cmd.Parameters.Add(new MySqlParameter(temp.ParameterName, temp.Value));
+				foreach (DbParam parameter in parameters) {
+					cmd.Parameters.Add(new MySqlParameter(parameter.ParameterName, parameter.Value));
 				}
 			}
 			// An empty connection string (null trans) means this command owns newConn.
@@ -908,11 +908,11 @@ namespace AlraTix.Data.MySQL {
 			}
 
 			try {
-				LazyTableModel lytbl = new LazyTableModel(this, false, query, sqlHelper.Parameters);
+				LazyTableModel lazyTable = new LazyTableModel(this, false, query, sqlHelper.Parameters);
 				if (orderColumn >= 0)
-					lytbl.Sort(lytbl.Columns[orderColumn], SortDirection.Ascending);
+					lazyTable.Sort(lazyTable.Columns[orderColumn], SortDirection.Ascending);
 
-				querySet.Result = lytbl;
+				querySet.Result = lazyTable;
 			} catch (DBConnectionLostException) {
 				throw;
 			} catch (Exception ex) {
