@@ -374,10 +374,7 @@ namespace AlraTix.Hardware.Drivers
         }
         public override void PaperCut()
         {
-            var command = (byte)CommandCodes.PaperCut;
-            var args = new byte[0];
-
-            QueueMessage(command, args);
+            QueueMessage(CommandCodes.PaperCut, new byte[0]);
         }
 
         #endregion
@@ -670,7 +667,7 @@ namespace AlraTix.Hardware.Drivers
 
                     // Bytes before a start, retry, ACK or NACK marker are dropped; once a message
                     // has started, every byte is kept.
-                    if (((resultMessage.Count > 0) || ((b == markerStart) || (b == markerRetry) || (b == markerACK))) || (b == markerNACK))
+                    if (resultMessage.Count > 0 || b == markerStart || b == markerRetry || b == markerACK || b == markerNACK)
                         resultMessage.Add(b);
 
                     if (b == markerEnd)

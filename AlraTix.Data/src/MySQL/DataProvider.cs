@@ -446,16 +446,13 @@ namespace AlraTix.Data.MySQL {
 		#region Database scripting
 
 		public override string GetScript(string scriptFile) {
-			Assembly tempAssembly = Assembly.GetExecutingAssembly();
-			Stream tempStream = tempAssembly.GetManifestResourceStream("AlraTix.Data.MySQL.Scripts." + scriptFile);
-			if (tempStream == null)
+			Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("AlraTix.Data.MySQL.Scripts." + scriptFile);
+			if (stream == null)
 				throw new ArgumentException("scriptFile");
 
-			string scriptLog;
-			using (StreamReader reader = new StreamReader(tempStream)) {
-				scriptLog = reader.ReadToEnd();
+			using (StreamReader reader = new StreamReader(stream)) {
+				return reader.ReadToEnd();
 			}
-			return scriptLog;
 		}
 
 		// Create, Upgrade, delete database
@@ -517,7 +514,7 @@ namespace AlraTix.Data.MySQL {
 
 		public override bool CheckCompatable(string sourceVersion) {
 			// Compatible only with an exact version string match.
-			return (ProviderVersion == sourceVersion) ? true : false;
+			return ProviderVersion == sourceVersion;
 		}
 
 		#endregion Database scripting
